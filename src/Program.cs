@@ -143,6 +143,7 @@ namespace GalriVik
                     Console.CancelKeyPress += (c_sender, c_args) =>
                     {
                         Console.WriteLine("shutting down...");
+                        c_args.Cancel = true;
                         scheduler.Stop();
                     };
                     scheduler.Start();

@@ -91,7 +91,7 @@ namespace GalriVik
         {
             var r = await api.Call(new
             {
-                method = "get_settings"
+                action = "get_settings"
             });
             string newJsonDecrypted = decrypt(r.Result);
             JObject json = JObject.Parse(newJsonDecrypted);

@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace GalriVik.Tests
+{
+    public class SyncTests
+    {
+        private static readonly string Suffix = Guid.NewGuid().ToString("N")[..6];
+
+        private static string LastRequest(ApiStandIn api, string action) => api.Requests.Last(r => r.StartsWith(action + " "));
+
+        [Fact]
+        public async Task UserSyncUploadsAllThenHidesTheDeletedAndUploadsOnlyTheChanged()
+        {
+            var (gone, kept) = ($"gone{Suffix}", $"kept{Suffix}");
+            Repo.Dc($"user create {gone} Pass-word-1");
+            Repo.Dc($"user create {kept} Pass-word-1 --surname=Before");
+            using var api = new ApiStandIn(5081);
+            var client = new APIClientFlurl(api.Url);
+
+            await ADUpdater.Update(client, Repo.DcSettings());
+            foreach (var name in new[] { "Administrator", "Guest", "krbtgt", gone, kept })
+                Repo.WaitUntil(() => api.Find("users", name) != null, name);
+
+            Thread.Sleep(1100); // whenChanged counts whole seconds
+            Repo.Dc($"user delete {gone}");
+            Repo.Dc($"user rename {kept} --surname=After");
+            await ADUpdater.Update(client, Repo.DcSettings());
+            Repo.WaitUntil(() => (bool)api.Find("users", gone)["hidden"], "the deleted user to be hidden");
+            Repo.WaitUntil(() => (string)api.Find("users", kept)["last_name"] == "After", "the changed user");
+            Assert.Equal("users_hide 1", LastRequest(api, "users_hide"));
+            Assert.Equal("users_upload_changes 1", LastRequest(api, "users_upload_changes"));
+            Assert.False((bool)api.Find("users", "Administrator")["hidden"]);
+            Repo.Dc($"user delete {kept}");
+        }
+
+        [Fact]
+        public async Task GroupSyncUploadsMembersThenHidesTheDeletedAndUploadsOnlyTheChanged()
+        {
+            var (gone, kept, member) = ($"gg{Suffix}", $"gk{Suffix}", $"gm{Suffix}");
+            Repo.Dc($"user create {member} Pass-word-1");
+            Repo.Dc($"group add {gone}");
+            Repo.Dc($"group add {kept}");
+            Repo.Dc($"group addmembers {kept} {member}");
+            using var api = new ApiStandIn(5081);
+            var client = new APIClientFlurl(api.Url);
+
+            await ADUpdater.Update(client, Repo.DcSettings());
+            Repo.WaitUntil(() => (string)api.Find("groups", kept)["member"][0] == $"CN={member},CN=Users,DC=corp,DC=local", "the group's member");
+            Repo.WaitUntil(() => api.Find("groups", gone) != null && api.Find("groups", "Domain Admins") != null, "every group");
+
+            Thread.Sleep(1100);
+            Repo.Dc($"group delete {gone}");
+            Repo.Dc($"group removemembers {kept} {member}");
+            await ADUpdater.Update(client, Repo.DcSettings());
+            Repo.WaitUntil(() => (bool)api.Find("groups", gone)["hidden"], "the deleted group to be hidden");
+            Repo.WaitUntil(() => api.Find("groups", kept)["member"] == null, "the changed group");
+            Assert.Equal("groups_hide 1", LastRequest(api, "groups_hide"));
+            Assert.Equal("groups_upload_changes 1", LastRequest(api, "groups_upload_changes"));
+            Repo.Dc($"group delete {kept}");
+            Repo.Dc($"user delete {member}");
+        }
+
+        [Fact]
+        public async Task WrongPasswordFindsNoDomainAndNothingReachesTheApi()
+        {
+            var dc = Repo.DcSettings();
+            Assert.Equal("corp.local", ADUpdater.GetDomainName("127.0.0.1:389", dc["path"], dc["user"], dc["password"]));
+            Assert.Null(ADUpdater.GetDomainName("127.0.0.1:389", dc["path"], dc["user"], "wrong"));
+
+            using var api = new ApiStandIn(5081);
+            await ADUpdater.Update(new APIClientFlurl(api.Url), Repo.DcSettings("wrong"));
+            Thread.Sleep(1000);
+            Assert.Empty(api.Requests);
+        }
+
+        [Fact]
+        public async Task UnparsableMaxdateUploadsNothing()
+        {
+            var api = new UnparsableMaxdateApi();
+            await ADUpdater.Update(api, Repo.DcSettings());
+            Assert.Equal(new[] { "users_maxdate", "groups_maxdate" }, api.Actions);
+        }
+
+        [Fact]
+        public void ExecutePagedCallsInPagesOfTheGivenSize()
+        {
+            var sizes = new List<int>();
+            Enumerable.Range(0, 1100).ToList().ExecutePaged(512, page =>
+            {
+                sizes.Add(page.Count);
+                return Task.CompletedTask;
+            });
+            Assert.Equal(new[] { 512, 512, 76 }, sizes);
+        }
+
+        private class UnparsableMaxdateApi : IAPIClient
+        {
+            public readonly List<string> Actions = new List<string>();
+
+            public string URL => null;
+
+            public Task<ApiResult> Call(object request)
+            {
+                var action = (string)request.GetType().GetProperty("action").GetValue(request);
+                lock (Actions)
+                    Actions.Add(action);
+                return Task.FromResult(new ApiResult { Success = true, Result = action.EndsWith("maxdate") ? "yesterday" : "[]" });
+            }
+        }
+    }
+}

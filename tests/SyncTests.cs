@@ -18,7 +18,7 @@ namespace GalriVik.Tests
         {
             var (gone, kept) = ($"gone{Suffix}", $"kept{Suffix}");
             Repo.Dc($"user create {gone} Pass-word-1");
-            Repo.Dc($"user create {kept} Pass-word-1 --surname=Before");
+            Repo.Dc($"user create {kept} Pass-word-1");
             using var api = new ApiStandIn(5081);
             var client = new APIClientFlurl(api.Url);
 

@@ -110,10 +110,8 @@ namespace GalriVik.Tests
             }
         }
 
-        public JsonObject Items(string kind) => JsonNode.Parse(File.ReadAllText(storeFile))[kind].AsObject();
-
-        public JsonObject Find(string kind, string samAccountName) =>
-            Items(kind).Select(i => i.Value.AsObject()).FirstOrDefault(i => (string)i["sam_account_name"] == samAccountName);
+        public JsonObject Find(string kind, string samAccountName) => JsonNode.Parse(File.ReadAllText(storeFile))[kind].AsObject()
+            .Select(i => i.Value.AsObject()).FirstOrDefault(i => (string)i["sam_account_name"] == samAccountName);
 
         public void WaitFor(string line)
         {

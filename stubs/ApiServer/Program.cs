@@ -22,7 +22,7 @@ app.MapPost("/", (JsonObject request) =>
     {
         var action = (string?)request["action"] ?? "";
         var kind = action.Split('_')[0];
-        var items = action.StartsWith("get_") ? null : store[kind] as JsonObject;
+        var items = store[kind] as JsonObject;
         var operation = action.Substring(kind.Length);
         string? result = null;
         int count = 0;

@@ -11,7 +11,9 @@ namespace GalriVik.Tests
     {
         private static readonly string Suffix = Guid.NewGuid().ToString("N")[..6];
 
-        private static string LastRequest(ApiStandIn api, string action) => api.Requests.Last(r => r.StartsWith(action + " "));
+        /// <summary>Waits until the last request of that action is the one given ("action count").</summary>
+        private static void WaitForLastRequest(ApiStandIn api, string request) =>
+            Repo.WaitUntil(() => api.Requests.Last(r => r.Split(' ')[0] == request.Split(' ')[0]) == request, request);
 
         [Fact]
         public async Task UserSyncUploadsAllThenHidesTheDeletedAndUploadsOnlyTheChanged()
@@ -32,8 +34,8 @@ namespace GalriVik.Tests
             await ADUpdater.Update(client, Repo.DcSettings());
             Repo.WaitUntil(() => (bool)api.Find("users", gone)["hidden"], "the deleted user to be hidden");
             Repo.WaitUntil(() => (string)api.Find("users", kept)["last_name"] == "After", "the changed user");
-            Assert.Equal("users_hide 1", LastRequest(api, "users_hide"));
-            Assert.Equal("users_upload_changes 1", LastRequest(api, "users_upload_changes"));
+            WaitForLastRequest(api, "users_hide 1");
+            WaitForLastRequest(api, "users_upload_changes 1");
             Assert.False((bool)api.Find("users", "Administrator")["hidden"]);
             Repo.Dc($"user delete {kept}");
         }
@@ -59,8 +61,8 @@ namespace GalriVik.Tests
             await ADUpdater.Update(client, Repo.DcSettings());
             Repo.WaitUntil(() => (bool)api.Find("groups", gone)["hidden"], "the deleted group to be hidden");
             Repo.WaitUntil(() => api.Find("groups", kept)["member"] == null, "the changed group");
-            Assert.Equal("groups_hide 1", LastRequest(api, "groups_hide"));
-            Assert.Equal("groups_upload_changes 1", LastRequest(api, "groups_upload_changes"));
+            WaitForLastRequest(api, "groups_hide 1");
+            WaitForLastRequest(api, "groups_upload_changes 1");
             Repo.Dc($"group delete {kept}");
             Repo.Dc($"user delete {member}");
         }

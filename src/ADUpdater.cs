@@ -60,13 +60,15 @@ namespace GalriVik
                         using (var searcher = new PrincipalSearcher())
                         {
                             searcher.QueryFilter = searchPrincipal;
-                            p = searcher.FindOne();
-                            if (p != null)
+                            using (p = searcher.FindOne())
                             {
-                                var names = p.DistinguishedName.Split(",".ToCharArray())
-                                    .Where(x => x.StartsWith("dc=", StringComparison.InvariantCultureIgnoreCase))
-                                    .Select(x => x.Substring(3)).ToList();
-                                return string.Join(".", names.ToArray());
+                                if (p != null)
+                                {
+                                    var names = p.DistinguishedName.Split(",".ToCharArray())
+                                        .Where(x => x.StartsWith("dc=", StringComparison.InvariantCultureIgnoreCase))
+                                        .Select(x => x.Substring(3)).ToList();
+                                    return string.Join(".", names.ToArray());
+                                }
                             }
                         }
                     }
@@ -140,19 +142,18 @@ namespace GalriVik
                         var del_guids = new List<string>();
                         foreach (var g in db_guids)
                         {
-                            var u = UserPrincipal.FindByIdentity(searchPrincipal.Context, g);
-                            if (u == null)
+                            using (var u = UserPrincipal.FindByIdentity(searchPrincipal.Context, g))
                             {
-                                del_guids.Add(g);
+                                if (u == null)
+                                {
+                                    del_guids.Add(g);
+                                }
                             }
                         }
 
                         if (del_guids.Count > 0)
                         {
-                            // ExecutePaged is async void and is not awaited, so this method
-                            // returns before the hide calls finish and their failures are not
-                            // seen.
-                            del_guids.ExecutePaged(512, async list =>
+                            await del_guids.ExecutePaged(512, async list =>
                             {
                                 var users_hide_res = await api.Call(new { action = "users_hide", guids = list.ToArray() });
                             });
@@ -186,12 +187,17 @@ namespace GalriVik
                         // its per-query cap are returned.
                         ds.SizeLimit = 0;
                         ds.PageSize = 1000;
-                        var all = searcher.FindAll()
-                            .Select(x => new ADUser(x.GetUnderlyingObject() as DirectoryEntry))
-                            .ToList();
+                        List<ADUser> all;
+                        // Each principal, and with it its entry, is disposed once read.
+                        using (var results = searcher.FindAll())
+                        {
+                            all = results
+                                .Select(x => { using (x) { return new ADUser(x.GetUnderlyingObject() as DirectoryEntry); } })
+                                .ToList();
+                        }
 
-                        // Sent in batches of 512; like hiding, these calls are fire-and-forget.
-                        all.ExecutePaged(512, async list =>
+                        // Sent in batches of 512, one after another, like hiding.
+                        await all.ExecutePaged(512, async list =>
                         {
                             var xxx = await api.Call(new { action = "users_upload_changes", users = list });
                         });
@@ -252,16 +258,18 @@ namespace GalriVik
                         var del_guids = new List<string>();
                         foreach (var g in db_guids)
                         {
-                            var u = GroupPrincipal.FindByIdentity(searchPrincipal.Context, g);
-                            if (u == null)
+                            using (var u = GroupPrincipal.FindByIdentity(searchPrincipal.Context, g))
                             {
-                                del_guids.Add(g);
+                                if (u == null)
+                                {
+                                    del_guids.Add(g);
+                                }
                             }
                         }
 
                         if (del_guids.Count > 0)
                         {
-                            del_guids.ExecutePaged(512, async list =>
+                            await del_guids.ExecutePaged(512, async list =>
                             {
                                 var groups_hide_res = await api.Call(new { action = "groups_hide", guids = list.ToArray() });
                             });
@@ -294,11 +302,14 @@ namespace GalriVik
                         var ds = (DirectorySearcher)searcher.GetUnderlyingSearcher();
                         ds.SizeLimit = 0;
                         ds.PageSize = 1000;
-                        list = searcher.FindAll()
-                            .Select(x => new ADGroup(x.GetUnderlyingObject() as DirectoryEntry))
-                            .ToList();
+                        using (var results = searcher.FindAll())
+                        {
+                            list = results
+                                .Select(x => { using (x) { return new ADGroup(x.GetUnderlyingObject() as DirectoryEntry); } })
+                                .ToList();
+                        }
 
-                        list.ExecutePaged(512, async c =>
+                        await list.ExecutePaged(512, async c =>
                         {
                             var xxx = await api.Call(new { action = "groups_upload_changes", groups = c });
                         });
@@ -327,7 +338,7 @@ namespace GalriVik
         /// Calls action on consecutive slices of up to pageSize items, e.g. 1100 items give 512,
         /// 512, 76. The same page list is cleared after each await and reused.
         /// </summary>
-        public static async void ExecutePaged<T>(this List<T> list, int pageSize, Func<List<T>, Task> action)
+        public static async Task ExecutePaged<T>(this List<T> list, int pageSize, Func<List<T>, Task> action)
         {
             if (list == null || list.Count == 0) return;
             List<T> page = new List<T>();

@@ -26,14 +26,14 @@ namespace GalriVik.Tests
 
             await ADUpdater.Update(client, Repo.DcSettings());
             foreach (var name in new[] { "Administrator", "Guest", "krbtgt", gone, kept })
-                Repo.WaitUntil(() => api.Find("users", name) != null, name);
+                Assert.NotNull(api.Find("users", name));
 
             Thread.Sleep(1100); // whenChanged counts whole seconds
             Repo.Dc($"user delete {gone}");
             Repo.Dc($"user rename {kept} --surname=After");
             await ADUpdater.Update(client, Repo.DcSettings());
-            Repo.WaitUntil(() => (bool)api.Find("users", gone)["hidden"], "the deleted user to be hidden");
-            Repo.WaitUntil(() => (string)api.Find("users", kept)["last_name"] == "After", "the changed user");
+            Assert.True((bool)api.Find("users", gone)["hidden"]);
+            Assert.Equal("After", (string)api.Find("users", kept)["last_name"]);
             WaitForLastRequest(api, "users_hide 1");
             WaitForLastRequest(api, "users_upload_changes 1");
             Assert.False((bool)api.Find("users", "Administrator")["hidden"]);
@@ -52,15 +52,16 @@ namespace GalriVik.Tests
             var client = new APIClientFlurl(api.Url);
 
             await ADUpdater.Update(client, Repo.DcSettings());
-            Repo.WaitUntil(() => (string)api.Find("groups", kept)["member"][0] == $"CN={member},CN=Users,DC=corp,DC=local", "the group's member");
-            Repo.WaitUntil(() => api.Find("groups", gone) != null && api.Find("groups", "Domain Admins") != null, "every group");
+            Assert.Equal($"CN={member},CN=Users,DC=corp,DC=local", (string)api.Find("groups", kept)["member"][0]);
+            Assert.NotNull(api.Find("groups", gone));
+            Assert.NotNull(api.Find("groups", "Domain Admins"));
 
             Thread.Sleep(1100);
             Repo.Dc($"group delete {gone}");
             Repo.Dc($"group removemembers {kept} {member}");
             await ADUpdater.Update(client, Repo.DcSettings());
-            Repo.WaitUntil(() => (bool)api.Find("groups", gone)["hidden"], "the deleted group to be hidden");
-            Repo.WaitUntil(() => api.Find("groups", kept)["member"] == null, "the changed group");
+            Assert.True((bool)api.Find("groups", gone)["hidden"]);
+            Assert.Null(api.Find("groups", kept)["member"]);
             WaitForLastRequest(api, "groups_hide 1");
             WaitForLastRequest(api, "groups_upload_changes 1");
             Repo.Dc($"group delete {kept}");
@@ -89,10 +90,10 @@ namespace GalriVik.Tests
         }
 
         [Fact]
-        public void ExecutePagedCallsInPagesOfTheGivenSize()
+        public async Task ExecutePagedCallsInPagesOfTheGivenSize()
         {
             var sizes = new List<int>();
-            Enumerable.Range(0, 1100).ToList().ExecutePaged(512, page =>
+            await Enumerable.Range(0, 1100).ToList().ExecutePaged(512, page =>
             {
                 sizes.Add(page.Count);
                 return Task.CompletedTask;

@@ -161,6 +161,24 @@ namespace System.DirectoryServices.AccountManagement
         }
     }
 
+    public class PrincipalSearchResult<T> : IEnumerable<T>, IDisposable
+    {
+        private readonly IEnumerable<T> results;
+
+        internal PrincipalSearchResult(IEnumerable<T> results)
+        {
+            this.results = results;
+        }
+
+        public IEnumerator<T> GetEnumerator() => results.GetEnumerator();
+
+        Collections.IEnumerator Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+
+        public void Dispose()
+        {
+        }
+    }
+
     public class PrincipalSearcher : IDisposable
     {
         private readonly DirectorySearcher searcher = new DirectorySearcher();
@@ -171,7 +189,8 @@ namespace System.DirectoryServices.AccountManagement
 
         public Principal FindOne() => Find(1, 1).FirstOrDefault();
 
-        public IEnumerable<Principal> FindAll() => Find(searcher.PageSize, searcher.SizeLimit);
+        public PrincipalSearchResult<Principal> FindAll() =>
+            new PrincipalSearchResult<Principal>(Find(searcher.PageSize, searcher.SizeLimit));
 
         private IEnumerable<Principal> Find(int pageSize, int sizeLimit) =>
             QueryFilter.Context.Search(QueryFilter.Filter(), pageSize, sizeLimit)

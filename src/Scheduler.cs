@@ -66,6 +66,7 @@ namespace GalriVik
                 }
                 catch (Exception ex)
                 {
+                    Console.WriteLine(ex.Message);
                 }
                 try
                 {
@@ -73,6 +74,7 @@ namespace GalriVik
                 }
                 catch (Exception ex)
                 {
+                    Console.WriteLine(ex.Message);
                 }
                 int timeout = 60;
                 if (!int.TryParse(cfg.GetSection("timeout").Value, out timeout))
@@ -95,7 +97,7 @@ namespace GalriVik
             });
             string newJsonDecrypted = decrypt(r.Result);
             JObject json = JObject.Parse(newJsonDecrypted);
-            json.Add("url", new JValue(api.URL));
+            json["url"] = new JValue(api.URL);
             string newJson = json.ToString();
             string newJsonEncrypted = encrypt(newJson);
             var basePath = Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);

@@ -199,7 +199,7 @@ namespace GalriVik
                         // Sent in batches of 512, one after another, like hiding.
                         await all.ExecutePaged(512, async list =>
                         {
-                            var xxx = await api.Call(new { action = "users_upload_changes", users = list });
+                            var users_upload_res = await api.Call(new { action = "users_upload_changes", users = list });
                         });
 
                         // Keyed by DN; two users sharing a DN would throw, and the catch in
@@ -311,7 +311,7 @@ namespace GalriVik
 
                         await list.ExecutePaged(512, async c =>
                         {
-                            var xxx = await api.Call(new { action = "groups_upload_changes", groups = c });
+                            var groups_upload_res = await api.Call(new { action = "groups_upload_changes", groups = c });
                         });
                     }
                 }

@@ -50,7 +50,7 @@ namespace GalriVik
                         catch
                         {
                         }
-                        if (sc != null && str == "GalriVik")
+                        if (sc != null && str == ServiceDescription.ServiceName)
                         {
                             Console.WriteLine("Service already installed");
                             return;
